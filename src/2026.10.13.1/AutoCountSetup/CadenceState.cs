@@ -1,0 +1,5 @@
+namespace TorroLix {
+ sealed class CadenceState {
+  public string startedAt; public string finishedAt;
+ }
+}
