@@ -1,5 +1,3 @@
-using Galsaren.Robot;
-
 namespace TorroLix {
  internal sealed class LegacyCursor{public string snapshotId; public long sequence; public int nextPage; public bool complete;}
 }

@@ -86,7 +86,7 @@ namespace TalriNix
             }
         }
 
-        internal static void Columns(Table t, string[] names) { Require(t != null && t.Columns != null && t.Columns.Length == names.Length, "result_shape_mismatch"); for (int i = 0; i < names.Length; i++) { Require(t.Columns[i] == names[i], "result_shape_mismatch"); } }
+        internal static void Columns(Table t, params string[] names) { Require(t != null && t.Columns != null && t.Columns.Length == names.Length, "result_shape_mismatch"); for (int i = 0; i < names.Length; i++) { Require(t.Columns[i] == names[i], "result_shape_mismatch"); } }
 
         internal static void Identity(IList<Table> ts, Target target)
         {
