@@ -17,6 +17,12 @@ namespace TorroLix
                 catch (Exception ex) { MessageBox.Show(Local.SafeError(ex), "Top-up read-only readiness"); Environment.Exit(4); }
                 return;
             }
+            if (args.Length == 1 && args[0] == "--topup-lineage")
+            {
+                try { Config cfg = Local.Load(); if (cfg == null || String.IsNullOrEmpty(cfg.AgentId)) throw new InvalidOperationException("Use the enrolled AutoCount server account for the read-only lineage check."); Console.WriteLine(TopupLineageDiagnostics.SaveReport(new Server(cfg))["reportPath"]); }
+                catch (Exception ex) { MessageBox.Show(Local.SafeError(ex), "Top-up lineage counts"); Environment.Exit(4); }
+                return;
+            }
             bool preview = !String.Equals(Path.GetFullPath(Application.ExecutablePath), Path.GetFullPath(SetupWindow.InstalledPath()), StringComparison.OrdinalIgnoreCase);
             bool created;
             using (Mutex single = new Mutex(true, preview ? "Local\\GALSARENGiftPreview-2026.10.13.1" : "Local\\GALSARENGiftMonitorRH", out created))
