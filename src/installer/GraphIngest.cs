@@ -9,7 +9,7 @@ using System.Threading;
 
 namespace TalriNix {
     internal static class ConfigurationPin {
-        internal const string Sha256 = "a24224738363aeee696c1e6d94ed35e44e2fc6b741fc3d7b8e600edce28ee8af";
+        internal const string Sha256 = "e2e988e7d2f76c209a8935044cfcf0bb61aaef9b1ea6d7e7d4d268f30d02f674";
     }
 }
 namespace TorroLix {

@@ -16,7 +16,7 @@ namespace TalriNix {
   public Dictionary<string,int> counts; public Dictionary<string,object> rows; public string sourceSchemaHash; public string probeSchemaHash;
  }
  public static class BranchProbe {
-  public const string ContractHash="3ff2085745b9b4be89542795f44f9678786a56e95065ea2f2956c37240060df2";
+  public const string ContractHash="804c4cba663c5c8112ca237e290bb7fee3954165153a94bf00dd98a357f55bcd";
   internal static Contract Load() {
    using(var s=typeof(BranchProbe).Assembly.GetManifestResourceStream("Galsaren.BranchProbe.contract")) {
     Reader.Require(s!=null,"probe_contract_missing");

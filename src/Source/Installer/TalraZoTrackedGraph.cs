@@ -16,7 +16,7 @@ namespace TalriNix
 {
     public static class Reader
     {
-        public const string ContractHash = "da33167df25a7071110ff4f66941b0e3170592f8cb2fd336284109b11514d941";
+        public const string ContractHash = "1af5e454048c1bee622032ba7c5373e09580d0336d3387cae870df31e24ceb10";
         internal const string IdentitySql = "SELECT CONVERT(nvarchar(128),SERVERPROPERTY('MachineName')) AS HostName,CONVERT(nvarchar(128),SERVERPROPERTY('InstanceName')) AS InstanceName,DB_NAME() AS BookName,CONVERT(varchar(40),CONNECTIONPROPERTY('net_transport')) AS Transport,CONVERT(varchar(40),SERVERPROPERTY('ProductVersion')) AS SqlVersion,CONVERT(int,@@TRANCOUNT) AS TransactionCount";
         internal const string BeginSql = "SET LOCK_TIMEOUT 1000; SET DEADLOCK_PRIORITY LOW; SET XACT_ABORT ON; SET TRANSACTION ISOLATION LEVEL SERIALIZABLE; BEGIN TRANSACTION;";
         internal const string RollbackSql = "IF @@TRANCOUNT>0 ROLLBACK TRANSACTION;";

@@ -15,7 +15,7 @@ public sealed class ConfigurationEvidence {
     public int schema = 1; public string artifact = "galsaren-setup-facts";
     public string sourceHost = "desktop-host.example"; public string instance = "A2006";
     public string book; public string observedAt; public string readStatus = "unavailable"; public string failureCategory;
-    public string contractHash = "a24224738363aeee696c1e6d94ed35e44e2fc6b741fc3d7b8e600edce28ee8af";
+    public string contractHash = ConfigurationPin.Sha256;
     public string schemaHash;
     internal bool cleanupConfirmed; public bool financialCapabilitiesEnabled; public bool sourcePolicyApproved;
     public Dictionary<string, int> counts; public Dictionary<string, object> rows;

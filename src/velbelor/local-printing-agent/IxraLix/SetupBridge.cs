@@ -53,7 +53,7 @@ namespace TorroLix
     }
     static class SetupWire {
         const string Branch="\\A[a-z0-9-]{2,80}\\z";
-        const string Book="\\AAED_[A-Z0-9_]{1,76}\\z", Contract="a24224738363aeee696c1e6d94ed35e44e2fc6b741fc3d7b8e600edce28ee8af";
+        const string Book="\\AAED_[A-Z0-9_]{1,76}\\z", Contract=ConfigurationPin.Sha256;
         internal static void Require(bool b,string code){ if(!b)throw new SetupBridgeError(code); }
         internal static void Shape(Dictionary<string,object> d,params string[] keys)
         {
