@@ -35,6 +35,7 @@ public class JobTests
     [Fact]
     public void Job04_ConnectServerChecksTheInputAndPairsWithTheShownCode()
     {
+        File.Delete(Path.Combine(Local.Folder, "server.dpapi"));
         using (Window w = new Window(true))
         {
             Assert.Contains("Enter the local SQL instance and the current connection code from CRM setup.", w.Click("Connect server"));
