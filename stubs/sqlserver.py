@@ -149,7 +149,7 @@ class Rewriter:
             elif t.startswith('@'):
                 if t.lower() not in self.p: raise SqlError(137, 'Must declare the scalar variable "%s".' % t)
                 out.append(self.literal(self.p[t.lower()]))
-            elif call and u in ('CONVERT', 'CAST', 'SERVERPROPERTY', 'CONNECTIONPROPERTY', 'DB_NAME', 'DATALENGTH', 'COUNT_BIG', 'ISNULL', 'LEN'):
+            elif call and u in ('CONVERT', 'CAST', 'SERVERPROPERTY', 'CONNECTIONPROPERTY', 'DB_NAME', 'DATALENGTH', 'COUNT_BIG'):
                 e = close(toks, j); a = args(toks[j + 1:e]); i = e + 1
                 if u == 'CONVERT':
                     if len(a) == 3 and ''.join(a[2]).strip() == '126':
@@ -161,13 +161,12 @@ class Rewriter:
                     out.append('CAST(%s AS %s)' % (self.expr(a[0][:k]), pgtype(a[0][k + 1:])))
                 elif u in ('SERVERPROPERTY', 'CONNECTIONPROPERTY'):
                     key = ''.join(a[0]).strip().strip("'").lower()
-                    value = {'machinename': MACHINE, 'servername': MACHINE + '\\' + INSTANCE, 'instancename': INSTANCE,
+                    value = {'machinename': MACHINE, 'instancename': INSTANCE,
                              'productversion': VERSION, 'net_transport': 'Shared memory'}.get(key)
                     out.append(self.literal(value))
                 elif u == 'DB_NAME': out.append(self.literal(self.s.database))
                 elif u == 'DATALENGTH': out.append('(2*char_length(CAST(%s AS text)))' % self.expr(a[0]))
-                elif u == 'LEN': out.append('char_length(rtrim(%s))' % self.expr(a[0]))
-                else: out.append('%s(%s)' % ({'COUNT_BIG': 'COUNT', 'ISNULL': 'COALESCE'}[u], ','.join(self.expr(x) for x in a)))
+                else: out.append('COUNT(%s)' % self.expr(a[0]))
                 continue
             elif u == 'TOP':
                 k = nxt(toks, i + 1)
@@ -176,9 +175,9 @@ class Rewriter:
                 self.limits.append(self.expr(tokens(n)))
                 out.append(''); i = e + 1; continue
             elif u == 'LIKE': out.append('ILIKE')
-            elif u in ('OUTER', 'CROSS') and words(toks[i:i + 3])[:2] in (['OUTER', 'APPLY'], ['CROSS', 'APPLY']):
+            elif u == 'OUTER' and words(toks[i:i + 3])[:2] == ['OUTER', 'APPLY']:
                 k = nxt(toks, nxt(toks, i + 1) + 1); e = close(toks, k); a = nxt(toks, e + 1)
-                out.append('%s (%s) %s%s' % ('LEFT JOIN LATERAL' if u == 'OUTER' else 'CROSS JOIN LATERAL', self.sub(toks[k + 1:e]), toks[a], ' ON TRUE' if u == 'OUTER' else ''))
+                out.append('LEFT JOIN LATERAL (%s) %s ON TRUE' % (self.sub(toks[k + 1:e]), toks[a]))
                 i = a + 1; continue
             elif t == '(':
                 e = close(toks, i); out.append('(' + self.sub(toks[i + 1:e]) + ')'); i = e + 1; continue
@@ -234,56 +233,36 @@ def column(name, oid, values):
             return b'\x08' + struct.pack('<iI', d.days, round((d.seconds + d.microseconds / 1e6) * 300))
         meta = b'\x6f\x08'
     elif oid == 1082: meta, enc = b'\x28', lambda v: b'\x03' + (v - datetime.date(1, 1, 1)).days.to_bytes(3, 'little')
-    elif oid == 17: meta, enc = b'\xa5\x40\x1f', lambda v: struct.pack('<H', len(bytes(v))) + bytes(v)
     else:
         meta = b'\xe7\x40\x1f' + COLLATION
         def enc(v): b = str(v).encode('utf-16-le'); return struct.pack('<H', len(b)) + b
-    null = b'\xff\xff' if meta[0] in (0xe7, 0xa5) else b'\x00'
+    null = b'\xff\xff' if meta[0] == 0xe7 else b'\x00'
     return struct.pack('<IH', 0, 0x0009) + meta + bvarchar(name), lambda v: null if v is None else enc(v)
 
-def read_type(buf, i):
+def read_type(buf, i):  # the parameter types the connector sends: nvarchar (the statement as nvarchar(max)), bigint, int, datetime, bit
     t = buf[i]; i += 1
-    if t in (0x26, 0x68, 0x6f, 0x6d, 0x6e, 0x24): return t, buf[i], i + 1
-    if t in (0x6a, 0x6c): return t, (buf[i], buf[i + 1], buf[i + 2]), i + 3
-    if t in (0xe7, 0xef, 0xa7, 0xaf): return t, struct.unpack_from('<H', buf, i)[0], i + 7
-    if t in (0xa5, 0xad): return t, struct.unpack_from('<H', buf, i)[0], i + 2
-    if t in (0x28,): return t, 3, i
-    if t in (0x29, 0x2a, 0x2b): return t, buf[i], i + 1
-    if t in (0x63, 0x23): n = struct.unpack_from('<I', buf, i)[0]; return t, n, i + 4 + 5
+    if t in (0x26, 0x68, 0x6f): return t, buf[i], i + 1
+    if t == 0xe7: return t, struct.unpack_from('<H', buf, i)[0], i + 7
     raise SqlError(8009, 'Unsupported parameter type 0x%02x' % t)
 
 def read_value(buf, i, t, info):
-    if (t in (0xe7, 0xef, 0xa5, 0xad) and info == 0xFFFF):  # PLP
+    if t == 0xe7 and info == 0xFFFF:  # PLP
         total = struct.unpack_from('<Q', buf, i)[0]; i += 8
         if total == 0xFFFFFFFFFFFFFFFF: return None, i
         data = b''
         while True:
             n = struct.unpack_from('<I', buf, i)[0]; i += 4
-            if n == 0: break
+            if n == 0: return data.decode('utf-16-le'), i
             data += buf[i:i + n]; i += n
-        return (data.decode('utf-16-le') if t in (0xe7, 0xef) else data), i
-    if t in (0xe7, 0xef, 0xa7, 0xaf, 0xa5, 0xad):
+    if t == 0xe7:
         n = struct.unpack_from('<H', buf, i)[0]; i += 2
-        if n == 0xFFFF: return None, i
-        data = buf[i:i + n]; i += n
-        return (data.decode('utf-16-le') if t in (0xe7, 0xef) else data.decode('latin-1') if t in (0xa7, 0xaf) else data), i
-    if t in (0x63, 0x23):
-        n = struct.unpack_from('<i', buf, i)[0]; i += 4
-        if n < 0: return None, i
-        data = buf[i:i + n]; return (data.decode('utf-16-le') if t == 0x63 else data.decode('latin-1')), i + n
+        return (None, i) if n == 0xFFFF else (buf[i:i + n].decode('utf-16-le'), i + n)
     n = buf[i]; i += 1
     if n == 0: return None, i
     data = buf[i:i + n]; i += n
     if t == 0x26: return int.from_bytes(data, 'little', signed=True), i
     if t == 0x68: return data[0] != 0, i
-    if t == 0x6f:
-        if n == 4: d, m = struct.unpack('<HH', data); return EPOCH + datetime.timedelta(days=d, minutes=m), i
-        d, ticks = struct.unpack('<iI', data); return EPOCH + datetime.timedelta(days=d, milliseconds=round(ticks * 10 / 3)), i
-    if t in (0x6a, 0x6c):
-        m = decimal.Decimal(int.from_bytes(data[1:], 'little')).scaleb(-info[2]); return (m if data[0] else -m), i
-    if t == 0x28: return datetime.date(1, 1, 1) + datetime.timedelta(days=int.from_bytes(data, 'little')), i
-    if t == 0x6d: return struct.unpack('<d' if n == 8 else '<f', data)[0], i
-    raise SqlError(8009, 'Unsupported parameter value')
+    d, ticks = struct.unpack('<iI', data); return EPOCH + datetime.timedelta(days=d, milliseconds=round(ticks * 10 / 3)), i
 
 class Session(socketserver.BaseRequestHandler):
     def recv(self, n):
