@@ -239,10 +239,11 @@ def column(name, oid, values):
     null = b'\xff\xff' if meta[0] == 0xe7 else b'\x00'
     return struct.pack('<IH', 0, 0x0009) + meta + bvarchar(name), lambda v: null if v is None else enc(v)
 
-def read_type(buf, i):  # the parameter types the connector sends: nvarchar (the statement as nvarchar(max)), bigint, int, datetime, bit
+def read_type(buf, i):  # the parameter types the connector sends: nvarchar, ntext (a long statement), bigint, int, datetime, bit
     t = buf[i]; i += 1
     if t in (0x26, 0x68, 0x6f): return t, buf[i], i + 1
     if t == 0xe7: return t, struct.unpack_from('<H', buf, i)[0], i + 7
+    if t == 0x63: return t, None, i + 9
     raise SqlError(8009, 'Unsupported parameter type 0x%02x' % t)
 
 def read_value(buf, i, t, info):
@@ -257,6 +258,9 @@ def read_value(buf, i, t, info):
     if t == 0xe7:
         n = struct.unpack_from('<H', buf, i)[0]; i += 2
         return (None, i) if n == 0xFFFF else (buf[i:i + n].decode('utf-16-le'), i + n)
+    if t == 0x63:
+        n = struct.unpack_from('<i', buf, i)[0]; i += 4
+        return (None, i) if n < 0 else (buf[i:i + n].decode('utf-16-le'), i + n)
     n = buf[i]; i += 1
     if n == 0: return None, i
     data = buf[i:i + n]; i += n
@@ -296,7 +300,7 @@ class Session(socketserver.BaseRequestHandler):
                 elif kind in (0x01, 0x03, 0x0e):
                     try:
                         self.send({0x01: self.batch, 0x03: self.rpc, 0x0e: self.transaction}[kind](body[struct.unpack_from('<I', body)[0]:]))
-                    except SqlError as e: self.send(error(e.number, str(e)) + done(0xfd, 0x02))
+                    except SqlError as e: print('%s: %s' % (self.database, e), file=sys.stderr, flush=True); self.send(error(e.number, str(e)) + done(0xfd, 0x02))
                     except Exception as e: traceback.print_exc(); self.send(error(50000, 'Stand-in failure: %r' % e) + done(0xfd, 0x02))
                 else: raise EOFError
         except (EOFError, ConnectionError, OSError): pass
@@ -360,6 +364,7 @@ class Session(socketserver.BaseRequestHandler):
             more = 0x01 if k < len(stmts) - 1 or token == 0xff else 0
             try: out += self.statement(st, params, token, more)
             except psycopg2.Error as e:
+                print('%s: %s' % (self.database, (e.pgerror or str(e)).strip()), file=sys.stderr, flush=True)
                 number = {'42P01': 208, '42703': 207, '42601': 102, '57014': 3617, '25P02': 3930}.get(e.pgcode, 8114)
                 if self.trancount and e.pgcode != '57014': self.pg.cursor().execute('ROLLBACK'); self.trancount = 0
                 return out + error(number, 'Stand-in: ' + (e.pgerror or str(e)).strip().splitlines()[0]) + done(token, 0x02 | (0x01 if token == 0xff else 0))
