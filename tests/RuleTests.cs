@@ -94,6 +94,22 @@ public class RuleTests
         Assert.Equal("", ZenneLia.SourcePlate.Resolve("", "Walk-in member")); Assert.Equal("WXY 1234", ZenneLia.SourcePlate.Resolve(" ", "wxy 1234"));
     }
 
+    [Fact]
+    public void PreviousAutoCountSyncEnrollmentMovesOnlyForItsOwnAgent()
+    {
+        string current = Path.Combine(Local.Folder, "server.dpapi"), kept = current + ".kept", previous = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Local.Folder)), "TalraZo", "AutoCountSync", "rh-park-aed-tlesb-v1", "connection.dpapi");
+        if (File.Exists(current)) File.Move(current, kept);
+        try
+        {
+            Func<string, Config> enrollment = agent => new Config { Endpoint = Local.Endpoint, AgentId = agent, Key = Local.RandomKey(), SourceHost = Environment.MachineName.ToUpperInvariant(), Instance = "A2006" };
+            Local.Protect(previous, enrollment("rh-park-aed-other"));
+            Assert.Equal("Unexpected previous enrollment.", Code(() => Local.Load())); Assert.False(File.Exists(current));
+            Local.Protect(previous, enrollment("rh-park-aed-tlesb-v1"));
+            Assert.Equal("rh-park-aed-tlesb-v1", Local.Load().AgentId); Assert.Equal("rh-park-aed-tlesb-v1", Local.Unprotect<Config>(current).AgentId);
+        }
+        finally { File.Delete(previous); File.Delete(current); if (File.Exists(kept)) File.Move(kept, current); }
+    }
+
     sealed class Mirror : IBatchEndpoint
     {
         public readonly List<Dictionary<string, object>> Pages = new List<Dictionary<string, object>>();
