@@ -22,7 +22,7 @@ def utc(t): return datetime.fromtimestamp(t, timezone.utc).strftime('%Y-%m-%dT%H
 if os.path.exists(STATE_FILE): S = json.load(open(STATE_FILE))
 else:
     S = json.load(open(os.path.join(HERE, 'crm.json')))
-    S.update(server=None, seq={}, snapshots={}, tickets={}, leases={}, setupTickets={}, batchDone={}, received=0)
+    S.update(server=None, seq={}, snapshots={}, leases={}, setupTickets={}, batchDone={}, received=0)
     for b in S['branches']: b['ticket'] = [secrets.token_hex(16), 0]
 
 class Fail(Exception):
@@ -37,11 +37,10 @@ def seq(kind, workshop): return S['seq'].get(kind + ':' + workshop, 0)
 
 def identity(): return {'sourceHost': S['server']['sourceHost'], 'instance': S['server']['instance']}
 
-def snapshot(kind, body, pages_key, hash_key, data_key, ticket=None):
+def snapshot(kind, body, pages_key, hash_key, data_key):
     """A page of a paged snapshot: complete once every page came and the page hashes roll up to the hash sent."""
     b = branch(body['workshop'])
     if body['book'] != b['book'] or body['sourceHost'] != S['server']['sourceHost'] or body['instance'] != S['server']['instance']: raise Fail(409, 'source_mapping_changed')
-    if ticket is not None and body['ticketId'] != ticket: raise Fail(409, 'ticket_expired')
     snap = S['snapshots'].get(kind + ':' + body['snapshotId'])
     if not (snap and snap['complete']):
         if body['sequence'] != seq(kind, b['workshop']) + 1: raise Fail(409, 'sequence_differs')
@@ -49,8 +48,7 @@ def snapshot(kind, body, pages_key, hash_key, data_key, ticket=None):
         snap['pages'][str(body['page'])] = sha(body[data_key])
         snap['complete'] = len(snap['pages']) == snap['count'] and sha(''.join(snap['pages'][str(i)] for i in range(snap['count']))) == body[hash_key]
         if snap['complete']: S['seq'][kind + ':' + b['workshop']] = body['sequence']
-    complete = snap['complete']
-    return {'ok': True, 'sequence': body['sequence'], 'snapshotId': body['snapshotId'], 'page': body['page'], 'complete': complete}
+    return {'ok': True, 'sequence': body['sequence'], 'snapshotId': body['snapshotId'], 'page': body['page'], 'complete': snap['complete']}
 
 def tracked_profile(b):
     ticket = b['ticket']
