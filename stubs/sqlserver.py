@@ -5,7 +5,7 @@
 # sp_executesql, transaction manager requests, attention) and hands every query to PostgreSQL, which does the real
 # work: each book (AED_...) and master is a PostgreSQL database loaded from autocount.sql and demo-books.sql.
 # T-SQL is rewritten only where PostgreSQL differs, as far as the connector's queries and contracts need.
-#   python3 sqlserver.py load    create master and the demo books (run as the postgres user)
+#   python3 sqlserver.py load    create master and the demo books (as a PostgreSQL superuser; stubs/start makes root one)
 #   python3 sqlserver.py serve   answer on UDP 1434 and TCP 1433 (SQLSTANDIN_PORT) until stopped
 import datetime, decimal, os, re, socket, socketserver, struct, sys, threading, traceback
 import psycopg2
@@ -86,17 +86,6 @@ def tokens(sql):
         else: out.append(t)
     return out
 
-def split(toks):  # statements at depth 0, split on ';'
-    stmts, cur, depth = [], [], 0
-    for t in toks:
-        depth += (t == '(') - (t == ')')
-        if t == ';' and depth == 0:
-            if ''.join(cur).strip(): stmts.append(cur)
-            cur = []
-        else: cur.append(t)
-    if ''.join(cur).strip(): stmts.append(cur)
-    return stmts
-
 def words(toks): return [t.upper() for t in toks if t.strip()]
 
 def close(toks, i):  # index of the ')' matching toks[i] == '('
@@ -110,11 +99,11 @@ def nxt(toks, i):
     while i < len(toks) and not toks[i].strip(): i += 1
     return i
 
-def args(toks):  # split a token list on its depth-0 commas
+def args(toks, sep=','):  # split a token list on its depth-0 separators
     out, cur, depth = [], [], 0
     for t in toks:
         depth += (t == '(') - (t == ')')
-        if t == ',' and depth == 0: out.append(cur); cur = []
+        if t == sep and depth == 0: out.append(cur); cur = []
         else: cur.append(t)
     return out + [cur]
 
@@ -344,7 +333,7 @@ class Session(socketserver.BaseRequestHandler):
         else: raise SqlError(8009, 'Unsupported transaction request %d' % kind)
         return out + done(0xfd, 0)
 
-    def batch(self, body): return self.run(body.decode('utf-16-le'), {}, 0xfd, 0xfd)
+    def batch(self, body): return self.run(body.decode('utf-16-le'), {}, 0xfd)
 
     def rpc(self, body):
         n = struct.unpack_from('<H', body)[0]; i = 2
@@ -356,10 +345,10 @@ class Session(socketserver.BaseRequestHandler):
             ln = body[i]; name = body[i + 1:i + 1 + ln * 2].decode('utf-16-le'); i += 1 + ln * 2 + 1
             t, info, i = read_type(body, i); v, i = read_value(body, i, t, info); values.append((name, v))
         sql = values[0][1]; params = {n.lower(): v for n, v in values[2:]}
-        return self.run(sql, params, 0xff, 0xff) + b'\x79' + struct.pack('<i', 0) + done(0xfe, 0, 0, 0xe0)
+        return self.run(sql, params, 0xff) + b'\x79' + struct.pack('<i', 0) + done(0xfe, 0, 0, 0xe0)
 
-    def run(self, sql, params, token, last):
-        out, stmts = b'', split(tokens(sql))
+    def run(self, sql, params, token):
+        out, stmts = b'', [st for st in args(tokens(sql), ';') if ''.join(st).strip()]
         for k, st in enumerate(stmts):
             more = 0x01 if k < len(stmts) - 1 or token == 0xff else 0
             try: out += self.statement(st, params, token, more)

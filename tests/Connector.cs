@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using TorroLix;
 using Xunit;
@@ -29,7 +28,7 @@ static class Connector
     public static List<Dictionary<string, object>> Since(int mark, string action)
     {
         return Directory.GetFiles(Received).OrderBy(f => f).Skip(mark).Where(f => f.EndsWith("-" + action + ".json"))
-            .Select(f => new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(File.ReadAllText(f))).ToList();
+            .Select(f => Local.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(f))).ToList();
     }
 }
 
@@ -58,7 +57,6 @@ sealed class Window : IDisposable
     public T Run<T>(Func<T> f) { return (T)Form.Invoke(f); }
     public void Run(Action a) { Form.Invoke(a); }
     public T Get<T>(string field) { return Run(() => (T)Field(field).GetValue(Form)); }
-    public void Set(string field, object value) { Run(() => Field(field).SetValue(Form, value)); }
     public string Log { get { return Run(() => Get<TextBox>("log").Text); } }
     public void Type(string box, string text) { Run(() => Get<TextBox>(box).Text = text); }
     public string Click(string button)

@@ -58,7 +58,7 @@ public class JobTests
             Assert.Contains("river: 1 leased order results committed", log);
         }
         var read = Connector.Since(mark, "ingest").Select(r => (Dictionary<string, object>)r["body"]).Where(b => b.ContainsKey("resultsJson") && (string)b["workshop"] == "park")
-            .Select(b => new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>[]>((string)b["resultsJson"])[0]).ToDictionary(r => (string)r["orderId"], r => (string)r["readStatus"]);
+            .Select(b => Local.Json.Deserialize<Dictionary<string, object>[]>((string)b["resultsJson"])[0]).ToDictionary(r => (string)r["orderId"], r => (string)r["readStatus"]);
         Assert.Equal("complete", read["6f1c0d2a9b8e4c7d8a1b2c3d4e5f6a70"]); Assert.Equal("complete", read["0a9b8c7d6e5f40312233445566778899"]);
         Assert.Equal("ambiguous", read["1b2c3d4e5f60718293a4b5c6d7e8f901"]); Assert.Equal("missing", read["2c3d4e5f60718293a4b5c6d7e8f9012a"]);
     }
@@ -68,7 +68,7 @@ public class JobTests
     {
         Connector.Paired(); int mark = Connector.Mark();
         using (Window w = new Window(true)) Assert.Contains(": authenticated setup facts received.", w.Click("Check now"));
-        var artifact = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>((string)((Dictionary<string, object>)Connector.Since(mark, "ingest").Last()["body"])["artifactJson"]);
+        var artifact = Local.Json.Deserialize<Dictionary<string, object>>((string)((Dictionary<string, object>)Connector.Since(mark, "ingest").Last()["body"])["artifactJson"]);
         Assert.Equal("complete", artifact["readStatus"]); Assert.Equal(14, ((Dictionary<string, object>)artifact["counts"]).Count);
     }
 
@@ -97,7 +97,7 @@ public class JobTests
         Assert.Contains("harbour / AED_HARBOUR: UNAVAILABLE (tracked_source_capacity)", log);
         Assert.Contains("Park workshop: 2/4 tracked orders captured", log);
         var events = Connector.Since(mark, "ingest").Select(r => (Dictionary<string, object>)r["body"]).Where(b => b.ContainsKey("events") && (string)b["workshop"] == "park")
-            .SelectMany(b => new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>[]>((string)b["events"])).ToDictionary(e => (string)e["number"]);
+            .SelectMany(b => Local.Json.Deserialize<Dictionary<string, object>[]>((string)b["events"])).ToDictionary(e => (string)e["number"]);
         Assert.False((bool)events["OR-002005"]["sourceLinkVerified"]); Assert.True((bool)events["OR-002006"]["cancelled"]);
         Assert.Equal("WXY 1234", events["OR-002002"]["plate"]); Assert.Equal("", events["OR-002001"]["plate"]);
     }
@@ -118,7 +118,7 @@ public class JobTests
     {
         Connector.Paired(); StringWriter output = new StringWriter(); TextWriter console = Console.Out; Console.SetOut(output);
         try { Program.Main(new[] { command }); } finally { Console.SetOut(console); }
-        return new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(output.ToString().Trim()));
+        return Local.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(output.ToString().Trim()));
     }
 
     [Fact]
