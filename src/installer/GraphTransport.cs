@@ -29,8 +29,8 @@ namespace TalriNix {
             using (var statement = new SqlCommand(spec.sql, connection)) {
                 statement.CommandTimeout = spec.timeout;
                 Parameters(statement, spec.parameters);
-                try {
-                    using (var reader = await statement.ExecuteReaderAsync(token).ConfigureAwait(false)) {
+                using (var reader = await statement.ExecuteReaderAsync(token).ConfigureAwait(false)) {
+                    try {
                         var result = new List<Table>();
                         do {
                             token.ThrowIfCancellationRequested();
@@ -54,10 +54,10 @@ namespace TalriNix {
                             result.Add(table);
                         } while (await reader.NextResultAsync(token).ConfigureAwait(false));
                         return result;
+                    } catch {
+                        try { statement.Cancel(); } catch { }
+                        throw;
                     }
-                } catch {
-                    try { statement.Cancel(); } catch { }
-                    throw;
                 }
             }
         }
