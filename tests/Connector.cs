@@ -70,5 +70,10 @@ sealed class Window : IDisposable
         string before = Log; Task done = Run(() => (Task)Method(handler).Invoke(Form, null));
         Assert.True(done.Wait(150000)); return Log.Substring(before.Length);
     }
-    public void Dispose() { if (!Form.IsDisposed) Run(() => { Field("exiting").SetValue(Form, true); Form.Close(); }); }
+    // A closed form's timers go on ticking on the shared UI thread (the installed copy's process ends there instead).
+    public void Dispose()
+    {
+        ui.Invoke((Action)(() => { foreach (string timer in new[] { "timer", "paidTimer" }) ((System.Windows.Forms.Timer)Field(timer).GetValue(Form)).Stop(); }));
+        if (!Form.IsDisposed) Run(() => { Field("exiting").SetValue(Form, true); Form.Close(); });
+    }
 }
