@@ -145,7 +145,7 @@ internal static class BatchEngine{
    string page=BatchWire.Page(result,m);materialized+=Encoding.UTF8.GetByteCount(page);BatchWire.Require(materialized+reserve<=ResultBudget,"batch_result_size");store.WritePage(p,i,page); }
   List<string> hashes=new List<string>();StringBuilder accumulate=new StringBuilder();
   for(int i=0;i<BatchWire.PageCount(p);i++){string raw=store.ReadPage(p,i);BatchWire.Require(raw!=null&&Encoding.UTF8.GetByteCount(raw)<=1200000,"draft_page_missing");
-   if(p.lease.probeOnly)BatchWire.Require(raw=="[]","probe_page_changed");else{Result[] rounded=Local.Json.Deserialize<Result[]>(raw);BatchWire.Require(rounded!=null&&rounded.Length==1&&BatchWire.Page(rounded[0],p.lease.members[i])==raw,"draft_page_binding");}
+   if(p.lease.probeOnly)BatchWire.Require(raw=="[]","probe_page_changed");else{Result[] parsed=Local.Json.Deserialize<Result[]>(raw);BatchWire.Require(parsed!=null&&parsed.Length==1&&BatchWire.Page(parsed[0],p.lease.members[i])==raw,"draft_page_binding");}
    string h=Reader.Hash(raw);hashes.Add(h);accumulate.Append(h);} 
   p.pageHashes=hashes.ToArray();p.resultManifest=Reader.Hash(accumulate.ToString());p.sourceAt=At(utc());p.phase="ready";store.Save(p);
  }
@@ -165,7 +165,7 @@ internal static class BatchEngine{
   int finished=0;
   while(!token.IsCancellationRequested && elapsed()<55000 && finished<64){
    BatchPending p=store.Load();
-   if(p!=null){BatchWire.Pending(p,config);string save=Deliver(p,api,store,token,report);if(save=="committed"||save=="rejected"){finished++;continue;}}
+   if(p!=null){BatchWire.Pending(p,config);string state=Deliver(p,api,store,token,report);if(state=="committed"||state=="rejected"){finished++;continue;}}
    else{
    if(elapsed()>=45000)return;
    BatchLease lease=BatchWire.Lease(api.Call("lease","{}",token),config,Unix(utc()),report);if(lease==null)return;

@@ -25,9 +25,9 @@ namespace TorroLix {
       SourceSafety.Enter();
       bool sourceCleared = false;
       try {
-        TalriNix.ConfigurationEvidence read_result = await read().ConfigureAwait(false);
-        sourceCleared = read_result != null && read_result.cleanupConfirmed;
-        return read_result;
+        TalriNix.ConfigurationEvidence evidence = await read().ConfigureAwait(false);
+        sourceCleared = evidence != null && evidence.cleanupConfirmed;
+        return evidence;
       } finally {
         SourceSafety.Exit(sourceCleared);
       }

@@ -102,22 +102,22 @@ namespace TorroLix {
 
         public static string[] CheckBranchReadiness(Server s) {
             SourceSafety.AssertClosed();
-            List<string> unavailable = new List<string>();
+            List<string> lines = new List<string>();
             using (CancellationTokenSource deadline = new CancellationTokenSource(120000)) {
-                foreach (GraphProfile p in Profiles(s, unavailable.Add, deadline.Token)) {
+                foreach (GraphProfile p in Profiles(s, lines.Add, deadline.Token)) {
                     try {
                         SourceSafety.AssertClosed();
                         TalriNix.BranchEvidence e = PaidSource.Probe(TargetFor(s, p), deadline.Token).GetAwaiter().GetResult();
                         Request(s, "branch-probe", Local.Json.Serialize(e), deadline.Token);
-                        unavailable.Add(p.branchName + ": " + (e.readStatus == "complete"
+                        lines.Add(p.branchName + ": " + (e.readStatus == "complete"
                             ? "current schema and voucher master evidence uploaded; review paid readiness in CRM."
                             : "source probe unavailable; paid readiness remains held."));
                     } catch {
-                        unavailable.Add(p.branchName + ": source probe unavailable or not acknowledged; review CRM connection status.");
+                        lines.Add(p.branchName + ": source probe unavailable or not acknowledged; review CRM connection status.");
                     }
                 }
             }
-            return unavailable.ToArray();
+            return lines.ToArray();
         }
 
         static string Folder(GraphProfile p) {
