@@ -125,7 +125,7 @@ WHERE p.DocDate>=@start AND p.DocDate<@end ORDER BY p.RefundKey;";
             if (File.Exists(pending)) { CollectionPending p = Local.Unprotect<CollectionPending>(pending); Deliver(p); sequence = p.Sequence; }
             string statePath = Path.Combine(folder, "state.json");
             if (File.Exists(statePath)) { long saved = Local.Json.Deserialize<State>(File.ReadAllText(statePath)).Sequence; if (saved != sequence) throw new InvalidOperationException("Collections sequence differs; retain protected state for recovery."); }
-            DateTime end = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.UtcNow, "Singapore Standard Time").Date; DateTime export = DateTime.UtcNow; string sourceAt = export.ToString("o", CultureInfo.InvariantCulture); List<Dictionary<string,object>> events = Snapshot(end);
+            DateTime end = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.UtcNow, "Singapore Standard Time").Date; string sourceAt = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture); List<Dictionary<string,object>> events = Snapshot(end);
             CollectionPending prepared = Prepare(events, sourceAt, end, sequence); Deliver(prepared); return profile.branchName + ": collections confirmed (" + events.Count + " receipt/deposit/refund entries)";
         }
         internal CollectionPending Prepare(List<Dictionary<string,object>> events, string sourceAt, DateTime end, long sequence) {

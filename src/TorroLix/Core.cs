@@ -59,8 +59,9 @@ namespace TorroLix
             string path = Path.Combine(Folder, "server.dpapi");
             if (File.Exists(path))
             {
-                Config current;
-                { current = Unprotect<Config>(path); Validate(current, !string.IsNullOrEmpty(current.AgentId)); return current; }
+                Config current = Unprotect<Config>(path);
+                Validate(current, !string.IsNullOrEmpty(current.AgentId));
+                return current;
             }
             string original = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TalraZo", "AutoCountSync", "rh-park-aed-tlesb-v1", "connection.dpapi");
             if (!File.Exists(original)) return null;

@@ -12,7 +12,7 @@ internal sealed class CadenceCoordinator {
     private bool running;
     internal CadenceCoordinator(string statePath, Func<DateTime> clock, Func<long> elapsed = null) {
         path = statePath; utc = clock;
-        monotonic = elapsed ?? (() => System.Diagnostics.Stopwatch.GetTimestamp() / Math.Max(1L, (long)System.Diagnostics.Stopwatch.Frequency / 1000L));
+        monotonic = elapsed ?? (() => System.Diagnostics.Stopwatch.GetTimestamp() / Math.Max(1L, System.Diagnostics.Stopwatch.Frequency / 1000L));
         due = monotonic();
     }
     internal bool ServicePaidIfDue(Action run, Action<string> report, bool force = false) {
