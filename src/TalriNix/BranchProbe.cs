@@ -64,11 +64,11 @@ namespace TalriNix {
     try {
      Validate(t,machine); Contract c=Reader.Load(); Contract p=Load(); sql=factory();
      await sql.Open(total.Token).ConfigureAwait(false); opened=true; Reader.Budget(elapsed,total.Token,18000);
-     IList<Table> identity=await sql.Read(Reader.Bound(new Command{kind="identity",sql="SELECT CONVERT(nvarchar(128),SERVERPROPERTY('MachineName')) AS HostName,CONVERT(nvarchar(128),SERVERPROPERTY('InstanceName')) AS InstanceName,DB_NAME() AS BookName,CONVERT(varchar(40),CONNECTIONPROPERTY('net_transport')) AS Transport,CONVERT(varchar(40),SERVERPROPERTY('ProductVersion')) AS SqlVersion,CONVERT(int,@@TRANCOUNT) AS TransactionCount",maxSets=1,maxRows=1},elapsed,18000),total.Token).ConfigureAwait(false);
+     IList<Table> identity=await sql.Read(Reader.Bound(new Command{kind="identity",sql=Reader.IdentitySql,maxSets=1,maxRows=1},elapsed,18000),total.Token).ConfigureAwait(false);
      Reader.Identity(identity,t);
      long readDeadline=Math.Min(18000,elapsed()+5000);
      using(var read=CancellationTokenSource.CreateLinkedTokenSource(total.Token)) { read.CancelAfter((int)Math.Max(1,readDeadline-elapsed()));
-      await sql.Read(Reader.Bound(new Command{kind="begin",sql="SET LOCK_TIMEOUT 1000; SET DEADLOCK_PRIORITY LOW; SET XACT_ABORT ON; SET TRANSACTION ISOLATION LEVEL SERIALIZABLE; BEGIN TRANSACTION;",maxSets=0,maxRows=0},elapsed,readDeadline),read.Token).ConfigureAwait(false);
+      await sql.Read(Reader.Bound(new Command{kind="begin",sql=Reader.BeginSql,maxSets=0,maxRows=0},elapsed,readDeadline),read.Token).ConfigureAwait(false);
       IList<Table> meta=await sql.Read(Reader.Bound(new Command{kind="schema",sql=Reader.MetadataSql(c),maxSets=1,maxRows=400},elapsed,readDeadline),read.Token).ConfigureAwait(false); Reader.Schema(meta,c);
       IList<Table> probeMeta=await sql.Read(Reader.Bound(new Command{kind="probe_schema",sql=Reader.MetadataSql(p),maxSets=1,maxRows=2},elapsed,readDeadline),read.Token).ConfigureAwait(false); Reader.Schema(probeMeta,p);
       var tables=await sql.Read(Reader.Bound(Evidence(p),elapsed,readDeadline),read.Token).ConfigureAwait(false);
@@ -82,7 +82,7 @@ namespace TalriNix {
        if(opened) {
         using(var rollback=new CancellationTokenSource()) {
          Reader.Budget(elapsed,rollback.Token,20000L); rollback.CancelAfter((int)Math.Min(2000L,20000L-elapsed()));
-         await sql.Read(Reader.Bound(new Command{kind="rollback",sql="IF @@TRANCOUNT>0 ROLLBACK TRANSACTION;",maxSets=0,maxRows=0},elapsed,20000L),rollback.Token).ConfigureAwait(false);
+         await sql.Read(Reader.Bound(new Command{kind="rollback",sql=Reader.RollbackSql,maxSets=0,maxRows=0},elapsed,20000L),rollback.Token).ConfigureAwait(false);
         }
        }
       } catch { cleanup=false; ready=false; }

@@ -119,7 +119,7 @@ namespace TorroLix
         }
         internal static void Artifact(string raw,SetupTicket t)
         {
-            Require(Encoding.UTF8.GetByteCount(raw)<=1000000,"artifact_size");
+            Require(Encoding.UTF8.GetByteCount(raw)<=ConfigurationReader.MaxArtifactBytes,"artifact_size");
             var a=Local.Json.Deserialize<Dictionary<string,object>>(raw);
             Shape(a,"schema","artifact","sourceHost","instance","book","observedAt","readStatus","failureCategory","contractHash","schemaHash","financialCapabilitiesEnabled","sourcePolicyApproved","counts","rows","additionalMetadata","unverified");
             object version; Require(a.TryGetValue("schema",out version)&&version is int&&(int)version==1&&S(a,"artifact")=="galsaren-setup-facts"&&S(a,"sourceHost")==t.sourceHost&&S(a,"instance")==t.instance&&S(a,"book")==t.book&&S(a,"contractHash")==t.contractHash&&!B(a,"financialCapabilitiesEnabled")&&!B(a,"sourcePolicyApproved"),"artifact_binding");
