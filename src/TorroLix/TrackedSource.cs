@@ -178,8 +178,8 @@ namespace TorroLix {
                     System.IO.File.Move(pending, System.IO.Path.Combine(rejectedFolder, p.snapshotId + "-" + Guid.NewGuid().ToString("N") + ".dpapi"));
                 }
             }
-            string manifest = System.IO.Path.Combine(folder, "state.json");
-            if (System.IO.File.Exists(manifest) && Local.Json.Deserialize<State>(System.IO.File.ReadAllText(manifest)).Sequence != durable)
+            string statePath = System.IO.Path.Combine(folder, "state.json");
+            if (System.IO.File.Exists(statePath) && Local.Json.Deserialize<State>(System.IO.File.ReadAllText(statePath)).Sequence != durable)
                 throw new InvalidOperationException("Tracked source sequence differs; retain this installation for recovery.");
             if (durable != profile.sequence) return profile.branchName + ": protected tracked generation delivered; fresh configuration next cycle.";
 
